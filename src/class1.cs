@@ -54,6 +54,12 @@ public class class1
     };
     public static void destroy_io()
     {
+        //Close what initialize_io opened
+        hio.Close();
+        for (int i = 0; i < nios.Length; i++)
+        {
+            nios[i].Close();
+        }
     }
     public static error initialize_io(string fpath)
     {
@@ -66,7 +72,7 @@ public class class1
         nws = new EndianWriter[io_streams_count];
         for (int i = 0; i < io_streams_count; i++)
         {
-            nios[i] = new EndianIO(fpath + "/Data000" + Convert.ToString(i + 2), EndianType.BigEndian);
+            nios[i] = new EndianIO(fpath + "/Data" + Convert.ToString(i + 2).PadLeft(4, '0'), EndianType.BigEndian);
             nios[i].Open();
             nrs[i] = new EndianReader(nios[i].Stream, EndianType.BigEndian);
             nws[i] = new EndianWriter(nios[i].Stream, EndianType.BigEndian);
@@ -292,8 +298,8 @@ public class class1
     {
         long fat_jump;
         fat_jump = (cluster * fsinfo.fatmult) + fsinfo.fatstart;
-        set_cio(global_offset + fat_jump);
-        return cr.ReadUInt32();
+        hio.Stream.Position = global_offset + fat_jump;
+        return hr.ReadUInt32();
     }
     //Build a fat chain based off of the start block of a file
     public static uint[] fat_chain_build(uint startc)
@@ -585,14 +591,14 @@ public class class1
             byte ader = Convert.ToByte(0xE5);
             cw.Write(ader);
             load_dirents();
-            ret.funct = "cd_raw";
+            ret.funct = "deletefile_raw";
             ret.ret = 0;
             ret.errorstring = "";
             return ret;
         }
         else
         {
-            ret.funct = "cd_raw";
+            ret.funct = "deletefile_raw";
             ret.ret = -1;
             ret.errorstring = "Tried to delete a non-existant file";
             return ret;
@@ -764,7 +770,7 @@ public class class1
     {
 
         int i;
-        int index = 0;
+        int index = -1;
         for (i = 0; i < path.Length; i++)
         {
             if (path.Substring(i, 1) == "/")
