@@ -210,8 +210,9 @@ public class tests : IDisposable
         class1.newfolder(class1.find_open_dirent(), "new");
         int i = class1.find_by_name("new");
         Assert.Equal(0xFFFFFFFFu, class1.readfat(class1.dirents[i].fstart));
+        Assert.Equal(0x10, class1.dirents[i].flags);
         class1.cd_raw(i);
-        Assert.Equal(0, class1.find_open_dirent() - class1.fsinfo.pwd);
+        Assert.True(class1.dirents[0].open);
     }
 
     [Fact]
