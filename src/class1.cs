@@ -435,6 +435,7 @@ public class class1
                     set_cio(global_offset + (Convert.ToInt64(clusters[i] - 1) * Convert.ToInt64(fsinfo.cluster_size)) + fsinfo.calcadd);
                     cw.Write(dat);
                 }
+                imp.Close();
                 progress.Value = progress.Maximum;
                 //Handle dirents
                 long open_addy = find_open_dirent(); //Get the dirent changed later
@@ -822,16 +823,16 @@ public class class1
             FileInfo f = new FileInfo(paths[i]);
             if (f.Exists)
             {
+                FileStream fs = null;
                 try
                 {
-                    FileStream fs = null;
                     try
                     {
                         fs = new FileStream(paths[i], FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     }
                     catch
                     {
-                        break;
+                        continue;
                     }
                     BinaryReader br = new BinaryReader(fs);
                     //XTAF magic should be present at 0x130eb0000 in the stream, we can quickly move there and check
@@ -847,6 +848,13 @@ public class class1
                 catch
                 {
 
+                }
+                finally
+                {
+                    if (fs != null)
+                    {
+                        fs.Close();
+                    }
                 }
 
             }
