@@ -145,7 +145,7 @@ public class class1
         ret.atime = cr.ReadUInt16();
         ret.udate = cr.ReadUInt16();
         ret.utime = cr.ReadUInt16();
-        if (ret.namelen == ((byte)0xFF))
+        if (ret.namelen == 0xFF)
         {
             ret.open = true;
         }
@@ -153,7 +153,7 @@ public class class1
         {
             ret.open = false;
         }
-        if (ret.namelen == (byte)0xE5)
+        if (ret.namelen == 0xE5)
         {
             ret.open = true;
         }
@@ -417,7 +417,7 @@ public class class1
                 EndianReader fr = new EndianReader(imp.Stream, EndianType.BigEndian);
                 FileInfo fi = new FileInfo(fpath);
                 //Calculate the number of cluster it will take to store the file
-                long clusternum = (fi.Length / (long)fsinfo.cluster_size);
+                long clusternum = (fi.Length / fsinfo.cluster_size);
                 clusters = open_clusters_build(Convert.ToInt32(clusternum));
                 link_cluster_chain(clusters);
                 byte[] dat = new byte[fsinfo.cluster_size];
@@ -502,7 +502,7 @@ public class class1
             hw.Write(clusters[i + 1]);
         }
         hio.Stream.Position = global_offset + (Convert.ToInt64(clusters[i]) * Convert.ToInt64(fsinfo.fatmult)) + fsinfo.fatstart;
-        hw.Write((uint)(0xFFFFFFFF));
+        hw.Write(0xFFFFFFFF);
     }
     //Setup finder for open directory entrys
     public static long find_open_dirent()
@@ -568,7 +568,7 @@ public class class1
     public static void deletefile(int index)
     {
         index = dirmaps[index].direntnumber;
-        if ((dirents[index].flags & Convert.ToByte(0x10)) == 0x10)
+        if ((dirents[index].flags & 0x10) == 0x10)
         {
             recurisive_delete(index);
         }
@@ -630,7 +630,7 @@ public class class1
         byte[] payload = new byte[0x4000];
         for (int i = 0; i < 0x4000; i++)
         {
-            payload[i] = Convert.ToByte(0xFF);
+            payload[i] = 0xFF;
         }
         set_cio(offet_jump(newc));
         cw.Write(payload);
@@ -667,7 +667,7 @@ public class class1
         cd_raw(raw_index);
         for (int i = 0; i < 256; i++)
         {
-            if (((dirents[i].flags & Convert.ToByte(0x10)) == 0x10) & !((dirents[i].open)))
+            if (((dirents[i].flags & 0x10) == 0x10) & !((dirents[i].open)))
             {
                 //We found a folder
                 load_dirents();
