@@ -63,7 +63,6 @@ public class class1
     }
     public static error initialize_io(string fpath)
     {
-        FileInfo fi = new FileInfo(fpath);
         error err;
         String[] files = Directory.GetFiles(fpath);
         int io_streams_count = files.Length - 2;
@@ -177,8 +176,7 @@ public class class1
     {
         index = dirmaps[index].direntnumber;
         error ret;
-        int value = (dirents[index].flags & 0x10);
-        if (value == 0x10)
+        if ((dirents[index].flags & 0x10) == 0x10)
         {
             dotdottable[dotdotcount] = fsinfo.pwd;
             dotdotcount++;
@@ -201,8 +199,7 @@ public class class1
     public static error cd_raw(int index) //Takes index straight from dirent
     {
         error ret;
-        int value = (dirents[index].flags & 0x10);
-        if (value == 0x10)
+        if ((dirents[index].flags & 0x10) == 0x10)
         {
             dotdottable[dotdotcount] = fsinfo.pwd;
             dotdotcount++;
@@ -576,8 +573,7 @@ public class class1
         {
             unlink_fat(dirents[index].fstart);
             set_cio(global_offset + dirents[index].offset);
-            byte ader = Convert.ToByte(0xE5);
-            cw.Write(ader);
+            cw.Write((byte)0xE5);
             load_dirents();
         }
     }
@@ -589,8 +585,7 @@ public class class1
         {
             unlink_fat(dirents[index].fstart);
             set_cio(global_offset + dirents[index].offset);
-            byte ader = Convert.ToByte(0xE5);
-            cw.Write(ader);
+            cw.Write((byte)0xE5);
             load_dirents();
             ret.funct = "deletefile_raw";
             ret.ret = 0;
@@ -624,8 +619,7 @@ public class class1
         ndirent.utime = 0;
         //Setup the FAT entry for the new directory, we only need to use one cluster due to the small size
         hio.Stream.Position = fat_jump(newc);
-        uint nin = 0xFFFFFFFF;
-        hw.Write(nin);
+        hw.Write(0xFFFFFFFF);
         //Setup the payload for the new folder, 16kb of 0xFF to clear the dirent
         byte[] payload = new byte[0x4000];
         for (int i = 0; i < 0x4000; i++)
